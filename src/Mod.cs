@@ -14,6 +14,9 @@ using UnityEngine;
 using UnityEngine.Rendering;
 using Il2Txt = Il2CppTMPro.FontStyles;
 
+[assembly: MelonInfo(typeof(Vitals.Mod), "Vitals", "1.0.0", "Vitals")]
+[assembly: MelonGame("Stress Level Zero", "BONELAB")]
+
 namespace Vitals;
 
 public class Mod : MelonMod
