@@ -1191,7 +1191,7 @@ public class Mod : MelonMod
                     bool good = !bad && HasAny(topName, _friendly);
                     if (bad || good)
                     {
-                        _seen.TryGetValue(topId, out float last);
+                        if (!_seen.TryGetValue(topId, out float last)) last = float.NegativeInfinity;
                         // Each NPC root gets a thought at most once per 45 s. A dead NPC is
                         // neither marked nor counted, but the continue still keeps it out of the
                         // item check.
@@ -1216,7 +1216,7 @@ public class Mod : MelonMod
                     if (HasAny(name, _useful) || HasAny(topName, _useful))
                     {
                         int id = rb.gameObject.GetInstanceID();
-                        _seen.TryGetValue(id, out float last);
+                        if (!_seen.TryGetValue(id, out float last)) last = float.NegativeInfinity;
                         if (now - last > 90f) { item = name; _seen[id] = now; _nearItems++; }
                     }
                 }
@@ -1241,7 +1241,7 @@ public class Mod : MelonMod
                     // SmallId. Each player prompts a thought at most every 120 s, and at most one
                     // player per scan does.
                     int id = 1000000 + p.SmallId;
-                    _seen.TryGetValue(id, out float last);
+                    if (!_seen.TryGetValue(id, out float last)) last = float.NegativeInfinity;
                     if (now - last > 120f) { _seen[id] = now; Say("player", false, new Color(0.7f, 0.85f, 1f)); break; }
                 }
             }
