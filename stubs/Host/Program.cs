@@ -54,7 +54,7 @@ internal static class Program
         return g;
     }
 
-    private static void BuildRig()
+    internal static void BuildRig()
     {
         _rig = Make("RigManager", null, Vector3.zero).AddComponent<RigManager>();
         var phys = Make("PhysicsRig", _rig.transform, Vector3.zero).AddComponent<PhysicsRig>();
@@ -80,7 +80,7 @@ internal static class Program
     }
 
     /// <summary>What MelonLoader does: find the mod by its attribute, give it a logger, start it.</summary>
-    private static void Start()
+    internal static void Start()
     {
         Assembly asm = Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "Vitals.dll"));
         var info = asm.GetCustomAttribute<MelonInfoAttribute>();
@@ -101,7 +101,7 @@ internal static class Program
         return rb;
     }
 
-    private static void Run(string line)
+    internal static void Run(string line)
     {
         string[] w = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
         switch (w[0])
@@ -116,11 +116,11 @@ internal static class Program
             case "hold":
                 Hand hand = w[1] == "left" ? Player.LeftHand : Player.RightHand;
                 Object.Destroy(hand.m_CurrentAttachedGO);
-                hand.m_CurrentAttachedGO = w[2] == "-" ? null : Body(w[2], F(w[3]), hand.transform.position).gameObject;
+                hand.m_CurrentAttachedGO = w[2] == "-" ? null : Body(string.Join(" ", w[2..^1]), F(w[^1]), hand.transform.position).gameObject;
                 break;
             case "holster":
                 Make("Slot", _rig.transform, Vector3.zero).AddComponent<InventorySlotReceiver>()._weaponHost =
-                    Body(w[1], F(w[2]), Player.Head.position).gameObject;
+                    Body(string.Join(" ", w[1..^1]), F(w[^1]), Player.Head.position).gameObject;
                 break;
             case "object":
                 bool kg = w.Length > 5 && float.TryParse(w[5], NumberStyles.Float, Inv, out _);
