@@ -21,7 +21,7 @@ namespace UnityEngine.SceneManagement
 
     public static class SceneManager
     {
-        private static Scene _active;
+        private static Scene _active = new() { name = "" };
         public static Scene GetActiveScene() => _active;
         public static bool SetActiveScene(Scene s) { _active = s; return true; }
     }
