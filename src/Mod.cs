@@ -1233,6 +1233,8 @@ public class Mod : MelonMod
         {
             try
             {
+                // The face list refreshes the peers only while faces are shown.
+                FusionLink.Refresh(now);
                 foreach (var p in FusionLink.Cached)
                 {
                     if (p.Head == null) continue;

@@ -128,7 +128,7 @@ public class JobTests
     [Fact]
     public void UsefulObjectsAndOtherPlayersGiveThoughts()
     {
-        var run = HostRun.Of(Panel + "Where it shows = Off\nframes 900\nobject Medkit 1 0 1 0.8\nframes 180\ndraw\nframes 720\npeer 1 Sam 0 0 3\nframes 180\ndraw\n");
+        var run = HostRun.Of(Quiet + "frames 900\nobject Medkit 1 0 1 0.8\nframes 180\ndraw\nframes 720\npeer 1 Sam 0 0 3\nframes 180\ndraw\n");
         Assert.True(From(run.Lines("useful"), HostRun.Thought(run.Draws[0])));
         Assert.True(From(run.Lines("player"), HostRun.Thought(run.Draws[1])));
     }
