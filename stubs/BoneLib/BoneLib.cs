@@ -25,24 +25,23 @@ namespace BoneLib.BoneMenu
 {
     public class Page
     {
-        public Page(string name, Color color) { Name = name; Color = color; }
-        public static Page Root { get; } = new("BoneMenu", Color.white);
+        public Page(string name) { Name = name; }
+        public static Page Root { get; } = new("BoneMenu");
         public string Name { get; }
-        public Color Color { get; }
         public List<Page> Pages { get; } = new();
         public List<Element> Elements { get; } = new();
 
         public Page CreatePage(string name, Color color, int maxElements = 0, bool createLink = true)
         {
-            var p = new Page(name, color);
+            var p = new Page(name);
             Pages.Add(p);
             return p;
         }
         private T Add<T>(T e) where T : Element { Elements.Add(e); return e; }
         public FloatElement CreateFloat(string name, Color color, float startingValue, float increment, float minValue, float maxValue, Action<float> callback)
-            => Add(new FloatElement { ElementName = name, Value = startingValue, Increment = increment, MinValue = minValue, MaxValue = maxValue, Callback = callback });
+            => Add(new FloatElement { ElementName = name, Value = startingValue, Callback = callback });
         public IntElement CreateInt(string name, Color color, int startingValue, int increment, int minValue, int maxValue, Action<int> callback)
-            => Add(new IntElement { ElementName = name, Value = startingValue, Increment = increment, MinValue = minValue, MaxValue = maxValue, Callback = callback });
+            => Add(new IntElement { ElementName = name, Value = startingValue, Callback = callback });
         public BoolElement CreateBool(string name, Color color, bool startingValue, Action<bool> callback)
             => Add(new BoolElement { ElementName = name, Value = startingValue, Callback = callback });
         public EnumElement CreateEnum(string name, Color color, Enum startingValue, Action<Enum> callback)
@@ -62,8 +61,8 @@ namespace BoneLib.BoneMenu
         public Action<T> Callback { get; internal set; }
     }
 
-    public class FloatElement : ValueElement<float> { public float Increment, MinValue, MaxValue; }
-    public class IntElement : ValueElement<int> { public int Increment, MinValue, MaxValue; }
+    public class FloatElement : ValueElement<float> { }
+    public class IntElement : ValueElement<int> { }
     public class BoolElement : ValueElement<bool> { }
     public class EnumElement : ValueElement<Enum> { }
     public class FunctionElement : Element { public Action Callback { get; internal set; } }
@@ -75,10 +74,8 @@ namespace BoneLib.Notifications
 
     public class NotificationText
     {
-        public NotificationText(string text, Color color, bool richText) { Text = text; Color = color; RichText = richText; }
+        public NotificationText(string text, Color color, bool richText) { Text = text; }
         public string Text { get; }
-        public Color Color { get; }
-        public bool RichText { get; }
     }
 
     public class Notification

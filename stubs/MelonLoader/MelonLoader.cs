@@ -15,21 +15,17 @@ namespace MelonLoader
     {
         public MelonInfoAttribute(Type type, string name, string version, string author, string downloadLink = null)
         {
-            SystemType = type; Name = name; Version = version; Author = author; DownloadLink = downloadLink;
+            SystemType = type; Name = name; Version = version;
         }
         public Type SystemType { get; }
         public string Name { get; }
         public string Version { get; }
-        public string Author { get; }
-        public string DownloadLink { get; }
     }
 
     [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
     public class MelonGameAttribute : Attribute
     {
-        public MelonGameAttribute(string developer = null, string name = null) { Developer = developer; Name = name; }
-        public string Developer { get; }
-        public string Name { get; }
+        public MelonGameAttribute(string developer = null, string name = null) { }
     }
 
     public abstract class MelonMod
@@ -105,7 +101,7 @@ namespace MelonLoader
         /// <summary>A new entry, holding its saved value when the file has one.</summary>
         public MelonPreferences_Entry<T> CreateEntry<T>(string identifier, T default_value, string display_name = null)
         {
-            var e = new MelonPreferences_Entry<T> { Identifier = identifier, DisplayName = display_name, Value = default_value };
+            var e = new MelonPreferences_Entry<T> { Identifier = identifier, Value = default_value };
             if (MelonPreferences.Saved().TryGetValue(Identifier + "." + identifier, out string s))
                 e.Value = (T)Convert.ChangeType(s, typeof(T), CultureInfo.InvariantCulture);
             Entries.Add(e);
@@ -116,7 +112,6 @@ namespace MelonLoader
     public abstract class MelonPreferences_Entry
     {
         public string Identifier { get; internal set; }
-        public string DisplayName { get; internal set; }
         public abstract object BoxedValue { get; }
     }
 

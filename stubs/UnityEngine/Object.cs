@@ -128,7 +128,6 @@ public class Transform : Component
     }
     public Vector3 forward => rotation * Vector3.forward;
     public Vector3 up => rotation * Vector3.up;
-    public Vector3 right => rotation * Vector3.right;
 
     public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
 

@@ -80,14 +80,9 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
+    /// <summary>Nothing here bakes lighting, so every coefficient (rgb 0..2, 0..8) is 0.</summary>
     public struct SphericalHarmonicsL2
     {
-        private float[] _c;
-        /// <summary>rgb 0..2, coefficient 0..8.</summary>
-        public float this[int rgb, int coefficient]
-        {
-            get => _c == null ? 0f : _c[rgb * 9 + coefficient];
-            set => (_c ??= new float[27])[rgb * 9 + coefficient] = value;
-        }
+        public float this[int rgb, int coefficient] => 0f;
     }
 }

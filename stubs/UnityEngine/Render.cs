@@ -30,7 +30,6 @@ namespace UnityEngine
     {
         public Texture2D(int width, int height, TextureFormat format, bool mipChain) => Resize(width, height);
         public void SetPixel(int x, int y, Color c) => Pixels[y * width + x] = c;
-        public Color GetPixel(int x, int y) => Pixels[y * width + x];
         public void SetPixels32(Il2CppStructArray<Color32> colors) => Array.Copy(colors.Items, Pixels, Pixels.Length);
         public Il2CppStructArray<Color32> GetPixels32() => new((Color32[])Pixels.Clone());
         public void Apply(bool updateMipmaps) { }
@@ -97,8 +96,7 @@ namespace UnityEngine
     public class Material : Object
     {
         private readonly Dictionary<string, int> _ints = new();
-        public Material(Shader shader) { this.shader = shader; }
-        public Shader shader { get; }
+        public Material(Shader shader) { }
         public int renderQueue { get; set; }
         /// <summary>Every stand-in shader has every property.</summary>
         public bool HasProperty(string name) => true;
