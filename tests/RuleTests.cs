@@ -13,7 +13,7 @@ public class RuleTests
     private sealed class Target
     {
         public float Value { get; set; }
-        public int Count;
+        public int Count = 0;
         public double Ratio = 0.5;
         public string Name(string a) => "one " + a;
         public string Name(string a, string b) => "two " + a + b;
