@@ -75,7 +75,7 @@ public class JobTests
     public void FacesShowMyCartoonAndPlayersNearestFirstWithinRange()
     {
         var run = HostRun.Of(Panel + "Where it shows = Off\n" + Faces + "Where they show = Hud\n" + Thoughts + "Thoughts on = false\n"
-            + "peer 1 Far 0 0 20\npeer 2 Near 0 0 3\nframes 30\ndraw\n"
+            + Faces + "Resolution (0=64 1=96 2=128) = 2\npeer 1 Far 0 0 20\npeer 2 Near 0 0 3\nframes 30\ndraw\n"
             + "health 40 100\n" + Faces + "My face comes from = Cartoon\n" + Faces + "Only players closer than (m, 0 = any) = 10\n"
             + "peer 2 -\nframes 100\ndraw\n"
             + Faces + "Show my own face = false\n" + Faces + "Show Fusion players' faces = false\nframes 1\ndraw\n");
@@ -86,6 +86,8 @@ public class JobTests
         Assert.Contains("\"3 m\"", d[0]);
         Assert.Contains("\"20 m\"", d[0]);
         Assert.DoesNotContain("\"host\"", d[0]);
+        Assert.Contains("hud img texture 128x128", d[0]);
+        Assert.Contains("camera vitals_facecam 128x128", d[0]);
         Assert.Contains("hud img face_hurt", d[1]);
         Assert.DoesNotContain("Near", d[1]);
         Assert.DoesNotContain("Far", d[1]);
