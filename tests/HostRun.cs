@@ -27,7 +27,8 @@ internal sealed class HostRun
     }
 
     /// <summary>What each draw printed, in order.</summary>
-    public string[] Draws => Output.Split("draw at ").Skip(1).Select(d => d.Split("\n[")[0]).ToArray();
+    public string[] Draws => DrawsIn(Output);
+    public static string[] DrawsIn(string output) => output.Split("draw at ").Skip(1).Select(d => d.Split("\n[")[0]).ToArray();
 
     /// <summary>The thought line a draw shows, or null.</summary>
     public static string Thought(string draw) =>

@@ -106,8 +106,8 @@ public class RuleTests
             Host.Program.Run("draw");
         }
         finally { Console.SetOut(console); Directory.SetCurrentDirectory(was); }
-        var draws = output.ToString().Split("draw at ");
-        Assert.Null(HostRun.Thought(draws[1]));
-        Assert.NotNull(HostRun.Thought(draws[2]));
+        string[] draws = HostRun.DrawsIn(output.ToString());
+        Assert.Null(HostRun.Thought(draws[0]));
+        Assert.NotNull(HostRun.Thought(draws[1]));
     }
 }

@@ -211,15 +211,15 @@ internal static class Program
     private static string N(float v) => v.ToString("0.00", Inv);
     private static string Deg(float rad) => (rad * Mathf.Rad2Deg).ToString("0.0", Inv);
 
-    /// <summary>HUD items by azimuth and elevation from the head, world items by position.</summary>
-    private static string Where(Transform t, float w, float h)
+    /// <summary>"hud" items by azimuth and elevation from the head, "world" items by position.</summary>
+    private static string Where(Transform t, string kind, float w, float h)
     {
         Transform head = Player.Head;
         if (!t.IsChildOf(head))
-            return "at (" + N(t.position.x) + ", " + N(t.position.y) + ", " + N(t.position.z) + ") size " + N(w) + "x" + N(h) + " m";
+            return "world " + kind + "at (" + N(t.position.x) + ", " + N(t.position.y) + ", " + N(t.position.z) + ") size " + N(w) + "x" + N(h) + " m";
         Vector3 l = Quaternion.Inverse(head.rotation) * (t.position - head.position);
         float d = l.magnitude;
-        return "az " + Deg(MathF.Atan2(l.x, l.z)) + " el " + Deg(MathF.Atan2(l.y, MathF.Sqrt(l.x * l.x + l.z * l.z)))
+        return "hud " + kind + "az " + Deg(MathF.Atan2(l.x, l.z)) + " el " + Deg(MathF.Atan2(l.y, MathF.Sqrt(l.x * l.x + l.z * l.z)))
             + " size " + Deg(MathF.Atan(w / d)) + "x" + Deg(MathF.Atan(h / d)) + " deg";
     }
 
@@ -248,14 +248,12 @@ internal static class Program
             var block = new MaterialPropertyBlock();
             r.GetPropertyBlock(block);
             Transform t = r.transform;
-            Console.WriteLine("  " + (t.IsChildOf(Player.Head) ? "hud" : "world") + " img " + TexName(block.GetTexture("_MainTex")) + " "
-                + Where(t, t.localScale.x, t.localScale.y) + " " + Hex(block.GetColor("_Color")) + " order " + r.sortingOrder);
+            Console.WriteLine("  " + Where(t, "img " + TexName(block.GetTexture("_MainTex")) + " ", t.localScale.x, t.localScale.y) + " " + Hex(block.GetColor("_Color")) + " order " + r.sortingOrder);
         }
         foreach (TextMeshPro tm in Object.FindObjectsOfType<TextMeshPro>())
         {
             Transform t = tm.transform;
-            Console.WriteLine("  " + (t.IsChildOf(Player.Head) ? "hud" : "world") + " text \"" + tm.text + "\" "
-                + Where(t, t.localScale.x * tm.GetPreferredValues(tm.text).x, t.localScale.y) + " " + Hex(tm.color)
+            Console.WriteLine("  " + Where(t, "text \"" + tm.text + "\" ", t.localScale.x * tm.GetPreferredValues(tm.text).x, t.localScale.y) + " " + Hex(tm.color)
                 + " order " + tm.sortingOrder + " " + tm.fontStyle.ToString().ToLowerInvariant()
                 + (tm.alignment == TextAlignmentOptions.Left ? " left" : ""));
         }
