@@ -833,7 +833,7 @@ public class Mod : MelonMod
         try
         {
             if (_cam != null) UnityEngine.Object.Destroy(_cam.gameObject);
-            if (_rt != null) _rt.Release();
+            if (_rt != null) { _rt.Release(); UnityEngine.Object.Destroy(_rt); }
             if (_readTex != null) UnityEngine.Object.Destroy(_readTex);
         }
         catch (Exception) { }

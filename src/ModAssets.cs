@@ -60,18 +60,19 @@ internal static class ModAssets
     public static Texture2D Tex(string name, bool repeat = false)
     {
         // A cached null is not a hit, so a missing or destroyed texture is looked up again on
-        // every call.
-        if (_cache.TryGetValue(name, out var hit) && hit != null) return hit;
+        // every call. A repeating copy is cached apart, as its wrap mode differs.
+        string key = repeat ? name + " (repeat)" : name;
+        if (_cache.TryGetValue(key, out var hit) && hit != null) return hit;
         byte[] b = Bytes(name + ".png");
-        if (b == null) { _cache[name] = null; return null; }
+        if (b == null) { _cache[key] = null; return null; }
         // LoadImage replaces the 2x2 size with the image's own size.
         var t = new Texture2D(2, 2, TextureFormat.RGBA32, false);
-        // Bytes that fail to decode are cached as null and return null.
+        // Bytes that fail to decode are cached as null and return null; the texture is destroyed.
         if (!ImageConversion.LoadImage(t, new Il2CppStructArray<byte>(b)))
-        { _cache[name] = null; return null; }
+        { UnityEngine.Object.Destroy(t); _cache[key] = null; return null; }
         t.filterMode = FilterMode.Bilinear;
         t.wrapMode = repeat ? TextureWrapMode.Repeat : TextureWrapMode.Clamp;
-        _cache[name] = t;
+        _cache[key] = t;
         return t;
     }
 
@@ -119,7 +120,7 @@ internal static class ModAssets
         {
             var t = new Texture2D(2, 2, TextureFormat.RGBA32, false);
             if (!ImageConversion.LoadImage(t, new Il2CppStructArray<byte>(File.ReadAllBytes(path))))
-                return null;
+            { UnityEngine.Object.Destroy(t); return null; }
             t.filterMode = FilterMode.Bilinear;
             t.wrapMode = TextureWrapMode.Clamp;
             return t;
