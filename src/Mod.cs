@@ -12,7 +12,7 @@ using Il2CppSLZ.Marrow;
 using MelonLoader;
 using UnityEngine;
 using UnityEngine.Rendering;
-using Il2Txt = Il2CppTMPro.FontStyles;
+using FontStyles = Il2CppTMPro.FontStyles;
 
 [assembly: MelonInfo(typeof(Vitals.Mod), "Vitals", "1.0.0", "Vitals")]
 [assembly: MelonGame("Stress Level Zero", "BONELAB")]
@@ -430,7 +430,7 @@ public class Mod : MelonMod
             }
             else DrawKit.HudImg(t, Az + x * S, El + y * S, S * h, c, 0f, w / Mathf.Max(0.0001f, h), order);
         }
-        public void Txt(string s, float x, float y, float h, Color c, int order, bool left = false, Il2Txt st = Il2Txt.Bold)
+        public void Txt(string s, float x, float y, float h, Color c, int order, bool left = false, FontStyles st = FontStyles.Bold)
         {
             if (string.IsNullOrEmpty(s)) return;
             if (Wrist)
@@ -581,7 +581,7 @@ public class Mod : MelonMod
                 + "   R " + (_heldR > 0.01f ? _nameR + " " + Fmt(_heldR, "0.0") : "-")
                 + "   Holster " + Fmt(_slotKg, "0.0");
             Color dc = sk.Text; dc.a = op * 0.85f;
-            s.Txt(det, 0f, -0.37f, 0.045f, dc, 5, false, Il2Txt.Bold);
+            s.Txt(det, 0f, -0.37f, 0.045f, dc, 5, false, FontStyles.Bold);
         }
     }
 
@@ -988,10 +988,10 @@ public class Mod : MelonMod
                 s.Img(ModAssets.Tex("v_" + sk.Id + "_plate"), x, y + 0.64f, 1f, 0.15f, frame, 0);
                 string nm = f.Name ?? "?";
                 if (nm.Length > 12) nm = nm.Substring(0, 12);
-                s.Txt(nm, x, y + 0.64f, 0.095f, tc, 4, false, Il2Txt.Bold);
+                s.Txt(nm, x, y + 0.64f, 0.095f, tc, 4, false, FontStyles.Bold);
             }
             if (FDist.Value && !f.Self)
-                s.Txt(Fmt(f.Dist, "0") + " m", x, y - 0.58f, 0.075f, tc, 4, false, Il2Txt.Bold);
+                s.Txt(Fmt(f.Dist, "0") + " m", x, y - 0.58f, 0.075f, tc, 4, false, FontStyles.Bold);
         }
     }
 
@@ -1343,7 +1343,7 @@ public class Mod : MelonMod
         var col = new Color(_curCol.r, _curCol.g, _curCol.b, alpha);
         float jx = _fear > 0.5f ? (Mathf.PerlinNoise(now * 9f, 1.7f) - 0.5f) * _fear * 0.5f : 0f;
         float jy = _fear > 0.5f ? (Mathf.PerlinNoise(2.9f, now * 9f) - 0.5f) * _fear * 0.4f : 0f;
-        DrawKit.HudText(_cur, jx, TY.Value + jy, TSize.Value, col, 0f, null, Il2Txt.Italic, 0f, false, 30);
+        DrawKit.HudText(_cur, jx, TY.Value + jy, TSize.Value, col, 0f, null, FontStyles.Italic, 0f, false, 30);
     }
 
     // --------------------------------------------------------------- frame

@@ -5,7 +5,7 @@ using BoneLib;
 using MelonLoader;
 using MelonLoader.Utils;
 using UnityEngine;
-using Found = System.Reflection.BindingFlags;
+using System.Reflection;
 
 namespace Vitals;
 
@@ -160,8 +160,8 @@ internal static class ModHelpers
 /// <summary>Reflection reach into game types by member name.</summary>
 internal static class Reflect
 {
-    private const Found BF =
-        Found.Public | Found.NonPublic | Found.Instance;
+    private const BindingFlags BF =
+        BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
     private static readonly Dictionary<string, System.Reflection.MemberInfo> _cache
         = new Dictionary<string, System.Reflection.MemberInfo>();
 
@@ -172,9 +172,8 @@ internal static class Reflect
         string key = t.FullName + "." + name;
         if (_cache.TryGetValue(key, out var m)) return m;
         // A property wins over a field of the same name.
-        m = t.GetProperty(name, Found.Public | Found.NonPublic
-                                 | Found.Instance) as System.Reflection.MemberInfo
-            ?? t.GetField(name, Found.Public | Found.NonPublic | Found.Instance);
+        m = t.GetProperty(name, BF) as System.Reflection.MemberInfo
+            ?? t.GetField(name, BF);
         _cache[key] = m;
         return m;
     }
