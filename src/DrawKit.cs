@@ -32,9 +32,9 @@ namespace Vitals
         private static Material _matThru, _matDepth, _lineMat;
         private static bool _matsTried;
         /// <summary>
-        /// _lu counts lines used this frame, _plu those used last frame.
+        /// Lines taken from the pool this frame, and last frame.
         /// </summary>
-        private static int _lu, _plu;
+        private static int _linesUsed, _linesUsedLast;
         private static List<TMP_FontAsset> _allFonts;
         private static int _fontVer;
 
@@ -75,20 +75,20 @@ namespace Vitals
             Roots();
             Hud.Begin(); World.Begin(); WorldThru.Begin();
             HudTxt.Begin(); WorldTxt.Begin(); WorldTxtThru.Begin();
-            _lu = 0;
+            _linesUsed = 0;
         }
 
         public static void End()
         {
             Hud.End(); World.End(); WorldThru.End();
             HudTxt.End(); WorldTxt.End(); WorldTxtThru.End();
-            // Lines used last frame but not this one are disabled; those past _plu were already
-            // disabled in an earlier frame.
-            for (int i = _lu; i < _plu && i < _lines.Count; i++)
+            // Lines used last frame but not this one are disabled; those past _linesUsedLast were
+            // already disabled in an earlier frame.
+            for (int i = _linesUsed; i < _linesUsedLast && i < _lines.Count; i++)
             {
                 if (_lines[i] != null) _lines[i].enabled = false;
             }
-            _plu = _lu;
+            _linesUsedLast = _linesUsed;
         }
 
         public static void HideAll()
@@ -97,7 +97,7 @@ namespace Vitals
             HudTxt.Hide(); WorldTxt.Hide(); WorldTxtThru.Hide();
             for (int i = 0; i < _lines.Count; i++)
                 if (_lines[i] != null) _lines[i].enabled = false;
-            _lu = 0; _plu = 0;
+            _linesUsed = 0; _linesUsedLast = 0;
         }
 
         public static Material GetMaterial(bool through)
@@ -107,17 +107,17 @@ namespace Vitals
             if (!_matsTried)
             {
                 _matsTried = true;
-                Shader sprU = Shader.Find("UI/Default");
-                if (sprU == null) sprU = Shader.Find("Sprites/Default");
-                Shader sprD = Shader.Find("Sprites/Default");
-                if (sprD == null) sprD = sprU;
+                Shader thruShader = Shader.Find("UI/Default");
+                if (thruShader == null) thruShader = Shader.Find("Sprites/Default");
+                Shader depthShader = Shader.Find("Sprites/Default");
+                if (depthShader == null) depthShader = thruShader;
                 // Queue 4000 draws after queue 3500, so the through material renders after the
                 // depth material.
-                if (sprU != null) { _matThru = new Material(sprU); _matThru.hideFlags = HideFlags.HideAndDontSave; _matThru.renderQueue = 4000; }
-                if (sprD != null) { _matDepth = new Material(sprD); _matDepth.hideFlags = HideFlags.HideAndDontSave; _matDepth.renderQueue = 3500; }
-                // sprU already falls back to Sprites/Default, so it is null only when neither
+                if (thruShader != null) { _matThru = new Material(thruShader); _matThru.hideFlags = HideFlags.HideAndDontSave; _matThru.renderQueue = 4000; }
+                if (depthShader != null) { _matDepth = new Material(depthShader); _matDepth.hideFlags = HideFlags.HideAndDontSave; _matDepth.renderQueue = 3500; }
+                // thruShader already falls back to Sprites/Default, so it is null only when neither
                 // shader exists.
-                if (sprU == null) ModHelpers.Log.Warning("No sprite shader found - images will not draw.");
+                if (thruShader == null) ModHelpers.Log.Warning("No sprite shader found - images will not draw.");
             }
             return through ? _matThru : _matDepth;
         }
@@ -274,7 +274,7 @@ namespace Vitals
             }
             // Pooled renderers are reused in order; a destroyed entry is replaced at the same
             // index.
-            if (_lu < _lines.Count && _lines[_lu] != null) return _lines[_lu++];
+            if (_linesUsed < _lines.Count && _lines[_linesUsed] != null) return _lines[_linesUsed++];
             var g = new GameObject("kit_line");
             g.hideFlags = HideFlags.HideAndDontSave;
             g.transform.SetParent(WorldRoot, false);
@@ -285,8 +285,8 @@ namespace Vitals
             lr.shadowCastingMode = ShadowCastingMode.Off;
             lr.receiveShadows = false;
             lr.alignment = LineAlignment.View;
-            if (_lu < _lines.Count) _lines[_lu] = lr; else _lines.Add(lr);
-            _lu++;
+            if (_linesUsed < _lines.Count) _lines[_linesUsed] = lr; else _lines.Add(lr);
+            _linesUsed++;
             return lr;
         }
 

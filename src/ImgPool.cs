@@ -12,30 +12,30 @@ namespace Vitals;
 /// </summary>
 internal sealed class ImgPool
 {
-    private readonly List<GameObject> _g = new List<GameObject>();
-    private readonly List<MeshRenderer> _r = new List<MeshRenderer>();
-    private readonly List<MeshFilter> _f = new List<MeshFilter>();
-    private readonly List<int> _mesh = new List<int>();
+    private readonly List<GameObject> _objects = new List<GameObject>();
+    private readonly List<MeshRenderer> _renderers = new List<MeshRenderer>();
+    private readonly List<MeshFilter> _filters = new List<MeshFilter>();
+    private readonly List<int> _meshKeys = new List<int>();
     private readonly bool _local, _through;
-    private int _u, _pu;
+    private int _used, _usedLast;
 
     public ImgPool(bool local, bool through) { _local = local; _through = through; }
     /// <summary>
     /// Each frame runs Begin, one Draw per quad, then End. Slots are reused in draw order.
     /// </summary>
-    public void Begin() { _u = 0; }
+    public void Begin() { _used = 0; }
     public void End()
     {
         // Hides only slots used last frame but not this one. With 5 used last frame and 3 now,
         // slots 3 and 4 are hidden.
-        for (int i = _u; i < _pu && i < _g.Count; i++)
-            if (_g[i] != null) _g[i].SetActive(false);
-        _pu = _u;
+        for (int i = _used; i < _usedLast && i < _objects.Count; i++)
+            if (_objects[i] != null) _objects[i].SetActive(false);
+        _usedLast = _used;
     }
     /// <summary>
     /// Resets the count and hides every slot used last frame.
     /// </summary>
-    public void Hide() { _u = 0; End(); }
+    public void Hide() { _used = 0; End(); }
 
     public void Draw(Texture tex, Vector3 pos, Quaternion rot, float w, float h,
         Color c, int tx = 1, int ty = 1, int order = 0)
@@ -44,9 +44,9 @@ internal sealed class ImgPool
         Material m = DrawKit.GetMaterial(_through);
         // Returns before taking a slot, so nothing is drawn and the count stays the same.
         if (m == null) return;
-        int i = _u++;
+        int i = _used++;
         // A slot whose object Unity destroyed compares null and is rebuilt in place.
-        if (i >= _g.Count || _g[i] == null || _r[i] == null || _f[i] == null)
+        if (i >= _objects.Count || _objects[i] == null || _renderers[i] == null || _filters[i] == null)
         {
             var go = new GameObject("kit_img");
             go.hideFlags = HideFlags.HideAndDontSave;
@@ -57,13 +57,13 @@ internal sealed class ImgPool
             mr.shadowCastingMode = ShadowCastingMode.Off;
             mr.receiveShadows = false;
             // -1 matches no key, so a new quad always gets its mesh.
-            if (i < _g.Count) { _g[i] = go; _f[i] = mf; _r[i] = mr; _mesh[i] = -1; }
-            else { _g.Add(go); _f.Add(mf); _r.Add(mr); _mesh.Add(-1); }
+            if (i < _objects.Count) { _objects[i] = go; _filters[i] = mf; _renderers[i] = mr; _meshKeys[i] = -1; }
+            else { _objects.Add(go); _filters.Add(mf); _renderers.Add(mr); _meshKeys.Add(-1); }
         }
         // 3 by 2 tiles gives 3002. Keys stay distinct while ty is under 1000.
         int key = tx * 1000 + ty;
-        if (_mesh[i] != key) { _f[i].sharedMesh = DrawKit.Quad(tx, ty); _mesh[i] = key; }
-        Transform t = _g[i].transform;
+        if (_meshKeys[i] != key) { _filters[i].sharedMesh = DrawKit.Quad(tx, ty); _meshKeys[i] = key; }
+        Transform t = _objects[i].transform;
         // Local pools place quads relative to the hud root. The others use world space.
         if (_local) { t.localPosition = pos; t.localRotation = rot; }
         else t.SetPositionAndRotation(pos, rot);
@@ -73,9 +73,9 @@ internal sealed class ImgPool
         DrawKit.PropertyBlock.SetTexture("_MainTex", tex);
         DrawKit.PropertyBlock.SetColor("_Color", c);
         DrawKit.PropertyBlock.SetColor("_RendererColor", c);
-        _r[i].SetPropertyBlock(DrawKit.PropertyBlock);
-        _r[i].sortingOrder = order;
-        if (!_g[i].activeSelf) _g[i].SetActive(true);
+        _renderers[i].SetPropertyBlock(DrawKit.PropertyBlock);
+        _renderers[i].sortingOrder = order;
+        if (!_objects[i].activeSelf) _objects[i].SetActive(true);
     }
 }
 
@@ -96,30 +96,29 @@ internal sealed class TextPool
         public float Spacing = 999f;
         public int Version = -1;
     }
-    private readonly List<Slot> _s = new List<Slot>();
+    private readonly List<Slot> _slots = new List<Slot>();
     private readonly bool _local, _through;
-    private int _u, _pu;
+    private int _used, _usedLast;
 
     public TextPool(bool local, bool through) { _local = local; _through = through; }
-    public void Begin() { _u = 0; }
+    public void Begin() { _used = 0; }
     public void End()
     {
-        for (int i = _u; i < _pu && i < _s.Count; i++)
-            if (_s[i].Root != null) _s[i].Root.SetActive(false);
-        _pu = _u;
+        for (int i = _used; i < _usedLast && i < _slots.Count; i++)
+            if (_slots[i].Root != null) _slots[i].Root.SetActive(false);
+        _usedLast = _used;
     }
-    public void Hide() { _u = 0; End(); }
+    public void Hide() { _used = 0; End(); }
 
     /// <summary>Re-apply the depth test and render queue to every label.</summary>
-    public void ApplyDepth() { foreach (Slot s in _s) Depth(s); }
+    public void ApplyDepth() { foreach (Slot s in _slots) Depth(s); }
     private void Depth(Slot s)
     {
         try
         {
             if (s.Mat == null) return;
-            // 8 and 4 are Always and LessEqual in Unity's CompareFunction. 4000 is the Overlay
-            // queue, and 3500 comes after the transparent queue.
-            int test = _through ? 8 : 4;
+            // 4000 is the Overlay queue, and 3500 comes after the transparent queue.
+            int test = (int)(_through ? CompareFunction.Always : CompareFunction.LessEqual);
             if (s.Mat.HasProperty("_ZTestMode")) s.Mat.SetInt("_ZTestMode", test);
             s.Mat.renderQueue = _through ? 4000 : 3500;
         }
@@ -136,8 +135,8 @@ internal sealed class TextPool
     {
         // Empty text takes no slot, so End hides the slot it would have used.
         if (string.IsNullOrEmpty(text)) return;
-        int i = _u++;
-        if (i >= _s.Count || _s[i] == null || _s[i].Root == null || _s[i].Label == null)
+        int i = _used++;
+        if (i >= _slots.Count || _slots[i] == null || _slots[i].Root == null || _slots[i].Label == null)
         {
             var go = new GameObject("kit_text");
             go.hideFlags = HideFlags.HideAndDontSave;
@@ -154,9 +153,9 @@ internal sealed class TextPool
             // If this fails, Mat stays null and Depth does nothing for this label.
             try { sl.Mat = tm.fontMaterial; } catch (System.Exception) { }
             Depth(sl);
-            if (i < _s.Count) _s[i] = sl; else _s.Add(sl);
+            if (i < _slots.Count) _slots[i] = sl; else _slots.Add(sl);
         }
-        Slot s = _s[i];
+        Slot s = _slots[i];
         TMP_FontAsset f = DrawKit.Font(font);
         int fv = DrawKit.FontVersion(font);
         // A null font keeps the current one. The label is refit when DrawKit.FontVersion returns a

@@ -22,7 +22,7 @@ namespace Vitals
     internal static class SoundKit
     {
         public const int Rate = 44100;
-        private static readonly Dictionary<string, AudioClip> _c = new();
+        private static readonly Dictionary<string, AudioClip> _clips = new();
         /// <summary>
         /// The seed is fixed, but the generator is shared, so the noise in each clip depends on the
         /// order in which clips are first built.
@@ -35,7 +35,7 @@ namespace Vitals
         {
             var clip = AudioClip.Create(key, data.Length, 1, Rate, false);
             clip.SetData(new Il2CppStructArray<float>(data), 0);
-            _c[key] = clip;
+            _clips[key] = clip;
             return clip;
         }
 
@@ -55,7 +55,7 @@ namespace Vitals
         {
             // The != null check uses Unity's overloaded comparison, so a cached clip that has
             // since been destroyed is rebuilt rather than returned.
-            if (_c.TryGetValue(name, out var cached) && cached != null) return cached;
+            if (_clips.TryGetValue(name, out var cached) && cached != null) return cached;
 
             switch (name)
             {
@@ -483,13 +483,13 @@ namespace Vitals
             new[] { "GetSecondaryInteractionButton", "GetGrip" },
             new[] { "GetMenuButton", "GetMenuTap" },
         };
-        private static readonly Dictionary<string, MethodInfo> _m = new();
+        private static readonly Dictionary<string, MethodInfo> _methods = new();
         private static readonly Dictionary<int, bool> _prev = new(), _down = new();
         private static readonly Dictionary<int, int> _frame = new();
         private static bool _reported;
 
         private static object Ctrl(bool right) =>
-            right ? (object)Player.RightController : Player.LeftController;
+            right ? Player.RightController : Player.LeftController;
 
         private static bool ReadOne(object ctrl, string name)
         {
@@ -497,12 +497,12 @@ namespace Vitals
             // The key includes the controller's type name because left and right may be different
             // types with different methods.
             string key = ctrl.GetType().FullName + "." + name;
-            if (!_m.TryGetValue(key, out var m))
+            if (!_methods.TryGetValue(key, out var m))
             {
                 m = ctrl.GetType().GetMethod(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, null, Type.EmptyTypes, null);
                 // A null lookup is cached as well, so a missing method is not searched for again
                 // on every poll.
-                _m[key] = m;
+                _methods[key] = m;
             }
             if (m == null) return false;
             try
