@@ -99,7 +99,7 @@ public class Mod : MelonMod
         LoggerInstance.Msg("Vitals ready (BoneMenu > Vitals)");
     }
 
-    static Dictionary<string, List<string>> _th = new Dictionary<string, List<string>>();
+    static Dictionary<string, List<string>> _thoughts = new Dictionary<string, List<string>>();
     static List<string> _useful = new List<string>();
     static List<string> _hostile = new List<string>();
     static List<string> _friendly = new List<string>();
@@ -110,7 +110,7 @@ public class Mod : MelonMod
         {
             // If a file fails, lists read before the throw keep their new contents and the rest
             // keep their old ones.
-            _th = ModHelpers.ReadSections(ModAssets.TextPath("thoughts.txt"), "idle");
+            _thoughts = ModHelpers.ReadSections(ModAssets.TextPath("thoughts.txt"), "idle");
             var it = ModHelpers.ReadSections(ModAssets.TextPath("items.txt"), "useful");
             _useful = it.ContainsKey("useful") ? Lower(it["useful"]) : new List<string>();
             var np = ModHelpers.ReadSections(ModAssets.TextPath("npcs.txt"), "hostile");
@@ -414,10 +414,10 @@ public class Mod : MelonMod
     sealed class Surf
     {
         public bool Wrist;
-        public Vector3 O;     // wrist origin
+        public Vector3 Origin;  // wrist origin
         public Quaternion Rot;
-        public float M;       // metres per panel unit on the wrist
-        public float S;       // hud degrees per panel unit
+        public float Metres;    // metres per panel unit on the wrist
+        public float Degrees;   // hud degrees per panel unit
         public float Az, El;
 
         public void Img(Texture t, float x, float y, float w, float h, Color c, int order)
@@ -426,9 +426,9 @@ public class Mod : MelonMod
             if (Wrist)
             {
                 var right = Rot * Vector3.right; var up = Rot * Vector3.up;
-                DrawKit.WorldThru.Draw(t, O + right * (x * M) + up * (y * M), Rot, w * M, h * M, c, 1, 1, order);
+                DrawKit.WorldThru.Draw(t, Origin + right * (x * Metres) + up * (y * Metres), Rot, w * Metres, h * Metres, c, 1, 1, order);
             }
-            else DrawKit.HudImg(t, Az + x * S, El + y * S, S * h, c, 0f, w / Mathf.Max(0.0001f, h), order);
+            else DrawKit.HudImg(t, Az + x * Degrees, El + y * Degrees, Degrees * h, c, 0f, w / Mathf.Max(0.0001f, h), order);
         }
         public void Txt(string s, float x, float y, float h, Color c, int order, bool left = false, FontStyles st = FontStyles.Bold)
         {
@@ -436,14 +436,11 @@ public class Mod : MelonMod
             if (Wrist)
             {
                 var right = Rot * Vector3.right; var up = Rot * Vector3.up;
-                DrawKit.WorldTxtThru.Draw(s, O + right * (x * M) + up * (y * M), Rot, h * M, c, 0f, st, null, left, order);
+                DrawKit.WorldTxtThru.Draw(s, Origin + right * (x * Metres) + up * (y * Metres), Rot, h * Metres, c, 0f, st, null, left, order);
             }
-            else DrawKit.HudText(s, Az + x * S, El + y * S, S * h, c, 0f, null, st, 0f, left, order);
+            else DrawKit.HudText(s, Az + x * Degrees, El + y * Degrees, Degrees * h, c, 0f, null, st, 0f, left, order);
         }
     }
-
-    // natural panel: 1.0 x 0.625
-    const float W0 = 0.06f, W1 = 0.26f, W2 = 0.94f, W3 = 0.74f;
 
     static List<Surf> MakeSurfs(Place place, Corner corner, float hudDeg, float wristM,
         float offx, float offy, float lift, Transform head, out float gx, out float gy)
@@ -453,7 +450,7 @@ public class Mod : MelonMod
         bool hud = place == Place.Hud || place == Place.HudAndLeftWrist || place == Place.HudAndRightWrist;
         bool lw = place == Place.LeftWrist || place == Place.HudAndLeftWrist;
         bool rw = place == Place.RightWrist || place == Place.HudAndRightWrist;
-        if (hud) list.Add(new Surf { Wrist = false, S = hudDeg, Az = az + offx, El = el + offy });
+        if (hud) list.Add(new Surf { Wrist = false, Degrees = hudDeg, Az = az + offx, El = el + offy });
         for (int sd = 0; sd < 2; sd++)
         {
             bool want = sd == 0 ? lw : rw;
@@ -466,8 +463,8 @@ public class Mod : MelonMod
             // The wrist panel sits 0.06 m from the hand toward the head and 0.09 m plus lift x
             // size above it. The vitals panel gets 0.09 + 0.31 x 0.15 = 0.1365 m by default; the
             // faces get 0.09 + 0.9 x 0.06 = 0.144 m.
-            var center = hand.position + toward * W0 + Vector3.up * (0.09f + lift * wristM);
-            list.Add(new Surf { Wrist = true, O = center, Rot = ModHelpers.Face(head.position, center, 0f), M = wristM });
+            var center = hand.position + toward * 0.06f + Vector3.up * (0.09f + lift * wristM);
+            list.Add(new Surf { Wrist = true, Origin = center, Rot = ModHelpers.Face(head.position, center, 0f), Metres = wristM });
         }
         return list;
     }
@@ -499,7 +496,7 @@ public class Mod : MelonMod
         s.Img(ModAssets.Tex("v_" + id + "_back"), bx, y, bw0, bh, white, 1);   // dark track inside the frame
         // The bar frame spans -0.23 to 0.29 in panel units. The fill starts 6% in, at about
         // -0.199, and at most reaches 88% of the frame width, ending near 0.259.
-        float x0 = bx - bw0 * 0.5f + bw0 * W0;        // left edge of the fill
+        float x0 = bx - bw0 * 0.5f + bw0 * 0.06f;        // left edge of the fill
         float w = bw0 * 0.88f, h = bh * 0.48f;
         frac = Mathf.Clamp01(frac);
         Color fc = new Color(fill.r, fill.g, fill.b, op);
@@ -566,11 +563,11 @@ public class Mod : MelonMod
             }
             else
             {
-                float kmh = KmH.Value ? _speed * 3.6f : _speed;
+                float shown = KmH.Value ? _speed * 3.6f : _speed;
                 // The bar always compares m/s with MaxSpd, whatever the unit shown; 10 m/s reads
                 // "36km/h", and a decimal is kept only below 10.
                 frac = _speed / Mathf.Max(0.1f, MaxSpd.Value);
-                val = Fmt(kmh, kmh < 10 ? "0.0" : "0") + (KmH.Value ? "km/h" : "m/s");
+                val = Fmt(shown, shown < 10 ? "0.0" : "0") + (KmH.Value ? "km/h" : "m/s");
             }
             Row(s, sk, row, y, frac, val, op, now);
         }
@@ -588,15 +585,15 @@ public class Mod : MelonMod
     // --- faces: a small camera re-rendering your (and your friends') avatar ---
     class Face
     {
-        /// <summary>
-        /// Last starts at -99 so a face that was never captured always has the oldest stamp and is
-        /// picked first.
-        /// </summary>
         public string Key, Name;
         public Transform Head;     // their head, or yours
         public bool Self;
         public bool Empty;         // the screenshot is blank
         public Texture2D Tex;
+        /// <summary>
+        /// Last starts at -99 so a face that was never captured always has the oldest stamp and is
+        /// picked first.
+        /// </summary>
         public float Last = -99f;
         public float Dist;
         public int Res;
@@ -1108,7 +1105,7 @@ public class Mod : MelonMod
         if (!TOn.Value) return;
         if (!force && now - _lastThought < TCool.Value) return;
         List<string> list;
-        if (!_th.TryGetValue(section, out list) || list.Count == 0) return;
+        if (!_thoughts.TryGetValue(section, out list) || list.Count == 0) return;
         int i = ModHelpers.RandInt(0, list.Count);
         // The same index is never picked twice in a row. _lastIdx is shared by all sections, so
         // this compares against the previous line of any section.
