@@ -726,7 +726,7 @@ public class Mod : MelonMod
                 var pal = (Color[])Pals[Mathf.Clamp(PalPref.Value, 0, Pals.Length - 1)].Clone();
                 // A sorted copy, darkest first, so brightness maps to palette position without
                 // reordering the shared palette.
-                Array.Sort(pal, (a, b) => (a.r * 0.3f + a.g * 0.59f + a.b * 0.11f).CompareTo(b.r * 0.3f + b.g * 0.59f + b.b * 0.11f));
+                Array.Sort(pal, (a, b) => Luma(a).CompareTo(Luma(b)));
                 // Block size: 64 px gives 2, 96 gives 4, 128 gives 5. When res is not a multiple,
                 // the last blocks are cut short by the Min bounds.
                 int cell = Mathf.Max(2, res / 24);
